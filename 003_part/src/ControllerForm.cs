@@ -299,8 +299,8 @@ internal sealed class ControllerForm : Form
                 adminChat.Invalidate();
             }
         };
-        // Every new-window request is handled and none open. Only an overlay source brings the
-        // customer window forward.
+        // Every new-window request is handled and no browser window opens. Only an overlay source
+        // brings the customer window forward, and the tickets page gets its own window.
         browser.CoreWebView2.NewWindowRequested += (sender, e) =>
         {
             e.Handled = true;
@@ -311,6 +311,7 @@ internal sealed class ControllerForm : Form
                 customer.BringToFront();
             }
         };
+        browser.CoreWebView2.NewWindowRequested += JallalorTicketsWindow.Open;
         // Every download is cancelled inside the view. Only the hosted ZIP on the site is passed
         // to the shell so it opens in the default browser.
         browser.CoreWebView2.DownloadStarting += (sender, e) =>
@@ -359,10 +360,8 @@ internal sealed class ControllerForm : Form
             {
                 try
                 {
-                    // Substring(14) skips the 13-character "zalviria-turn:" prefix plus the JSON's
-                    // opening character, so the deserializer sees malformed text and throws; the
-                    // empty catch below then drops the message, which means this branch does
-                    // nothing as written.
+                    // Substring(14) skips the 14-character "zalviria-turn:" prefix, so the
+                    // deserializer sees the JSON object that follows it.
                     var turn = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(message.Substring(14));
                     string id = turn["id"] == null ? null : turn["id"].ToString();
                     // A missing "nickname" key throws KeyNotFoundException and a null value throws
