@@ -23,10 +23,10 @@ public static class RaffleBridge {
         var flags="window.ZalviriaRaffleNative=true;window.Jallalor777Native=true;window.ZalviriaRaffleSourceUrl="+new JavaScriptSerializer().Serialize(source.Url)+";window.ZalviriaRaffleSourceVersion="+new JavaScriptSerializer().Serialize(source.AssetVersion)+";";
         // The flags are registered for later documents and also run on the page already loaded.
         EventHandler<CoreWebView2InitializationCompletedEventArgs> ready=async delegate(object s,CoreWebView2InitializationCompletedEventArgs e){ if(!e.IsSuccess) return; await browser.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(flags); await browser.CoreWebView2.ExecuteScriptAsync(flags); browser.CoreWebView2.WebMessageReceived+=delegate(object a,CoreWebView2WebMessageReceivedEventArgs b) {
-            // Messages are taken only from https on the default port, from the two live hosts on
+            // Messages are taken only from https on the default port, from the shop's site on
             // /live or /live.html (trailing slash ignored). The preview page counts only when
             // preview is true, and its path must match exactly.
-            try { Uri u; if(!Uri.TryCreate(b.Source,UriKind.Absolute,out u) || u.Scheme!="https" || !u.IsDefaultPort || !(((u.Host=="raffle-live.example" || u.Host=="raffle-site.example") && (u.AbsolutePath.TrimEnd('/')=="/live" || u.AbsolutePath.TrimEnd('/')=="/live.html")) || (preview && u.Host=="jallalor-raffle.local" && u.AbsolutePath=="/raffle-preview.html"))) return;
+            try { Uri u; if(!Uri.TryCreate(b.Source,UriKind.Absolute,out u) || u.Scheme!="https" || !u.IsDefaultPort || !((LivePolicy.Site(b.Source) && (u.AbsolutePath.TrimEnd('/')=="/live" || u.AbsolutePath.TrimEnd('/')=="/live.html")) || (preview && u.Host=="jallalor-raffle.local" && u.AbsolutePath=="/raffle-preview.html"))) return;
                 var m=b.TryGetWebMessageAsString(); if(m==null || m.Length>32768) return;
                 var serializer=new JavaScriptSerializer(); if(m.StartsWith("zalviria-raffle-view:",StringComparison.Ordinal)) { var p=serializer.Deserialize<Dictionary<string,object>>(m.Substring(21)); source.Configure(Convert.ToInt32(p["width"]),Convert.ToInt32(p["height"]),Convert.ToInt32(p["opacity"])); return; }
                 if(!m.StartsWith("zalviria-raffle:",StringComparison.Ordinal)) return;

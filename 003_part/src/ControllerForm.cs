@@ -172,6 +172,7 @@ internal sealed class ControllerForm : Form
             }
         };
         BroadcastRenderer.ConfigureAdmin(this);
+        RaffleBridge.Attach(this, browser);
     }
 
     private void PlaceCustomer()
