@@ -8,7 +8,7 @@ using Xunit;
 
 public class StartTests
 {
-    private static int Main(params string[] args)
+    internal static int Main(params string[] args)
     {
         return (int)typeof(Program).GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { args });
     }
