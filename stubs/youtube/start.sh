@@ -20,7 +20,7 @@ if [ ! -f server.pfx ]; then
   openssl pkcs12 -export -inkey server.key -in server.crt -passout pass: -out server.pfx
 fi
 cp ca.crt /usr/local/share/ca-certificates/youtube-standin.crt
-update-ca-certificates
+update-ca-certificates --fresh
 grep -q "youtube.googleapis.com" /etc/hosts || echo "127.0.0.1 www.googleapis.com youtube.googleapis.com" >> /etc/hosts
 dotnet build "$here/YouTubeStandIn.csproj" -c Release -o "$state/bin"
 nohup dotnet "$state/bin/YouTubeStandIn.dll" > "$state/server.log" 2>&1 &
