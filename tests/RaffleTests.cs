@@ -61,6 +61,23 @@ public class RaffleTests
     }
 
     [Fact]
+    public void SourceRefusesStrangersAndWrongRequests()
+    {
+        string source = Source();
+        Assert.Equal(HttpStatusCode.NotFound, Get("http://127.0.0.1:18797/" + new string('0', 32) + "/index.html").StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, Get(source + "..%2Fsecret.html").StatusCode);
+        Assert.Equal((HttpStatusCode)400, Get(source + "event?client=XYZ").StatusCode);
+        Controller.Say("zalviria-raffle:{\"number\":9,\"rank\":2,\"created\":true,\"slot777\":true,\"draw_id\":\"d2\"}");
+        Assert.Equal(HttpStatusCode.Conflict, Get(source + "ack?client=" + Client + "&draw=other").StatusCode);
+        using (var http = new HttpClient())
+        {
+            var request = new HttpRequestMessage(HttpMethod.Get, source + "status");
+            request.Headers.Host = "evil.example:18797";
+            Assert.Equal(HttpStatusCode.Forbidden, http.SendAsync(request).Result.StatusCode);
+        }
+    }
+
+    [Fact]
     public void SecondClientIsRefusedWhileTheFirstPolls()
     {
         string source = Source();

@@ -71,3 +71,17 @@ public class StartTests
         }
     }
 }
+
+public class ChatWireTests
+{
+    [Fact]
+    public void MalformedStreamMessagesThrow()
+    {
+        Assert.Throws<InvalidDataException>(() => ChatWire.Read(new byte[] { 0x0A, 0x05, 0x61 }));
+        Assert.Throws<InvalidDataException>(() => ChatWire.Read(new byte[] { 0x0B }));
+        Assert.Throws<InvalidDataException>(() => ChatWire.Read(new byte[] { 0x09, 1, 2 }));
+        Assert.Throws<InvalidDataException>(() => ChatWire.Read(new byte[] { 0x08, 0x80 }));
+        Assert.Throws<InvalidDataException>(() => ChatWire.Read(new byte[] { 0x02, 0x00 }));
+        Assert.Equal("", ChatWire.Text(ChatWire.Read(new byte[] { 0x10, 0x01 }), 2));
+    }
+}

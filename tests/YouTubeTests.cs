@@ -78,6 +78,8 @@ public class YouTubeTests
         File.Delete(LivePolicy.Data("youtube-key.bin"));
         StartTests.Main("--check-youtube");
         Assert.Equal(new[] { "key missing", "key missing" }, File.ReadAllLines(report));
+        Assert.Throws<ArgumentException>(() => YouTubeChat.SaveKey("AIza-too-short"));
+        Assert.False(File.Exists(LivePolicy.Data("youtube-key.bin")));
         YouTubeChat.SaveKey("AIza" + new string('x', 36));
         StartTests.Main("--check-youtube");
         Assert.Equal("YouTube API check failed: YouTube 400", File.ReadAllLines(report)[0]);
