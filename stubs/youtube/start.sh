@@ -13,7 +13,7 @@ export YOUTUBE_STANDIN_PFX=$state/server.pfx
 mkdir -p "$state"
 cd "$state"
 if [ ! -f server.pfx ]; then
-  openssl req -x509 -newkey rsa:2048 -nodes -days 30 -subj "/CN=YouTube stand-in CA" -keyout ca.key -out ca.crt
+  openssl req -x509 -newkey rsa:2048 -nodes -days 30 -subj "/CN=YouTube stand-in CA $(date +%s)" -keyout ca.key -out ca.crt
   openssl req -newkey rsa:2048 -nodes -subj "/CN=www.googleapis.com" -keyout server.key -out server.csr
   printf 'subjectAltName=DNS:www.googleapis.com,DNS:youtube.googleapis.com\nextendedKeyUsage=serverAuth\n' > server.ext
   openssl x509 -req -in server.csr -CA ca.crt -CAkey ca.key -CAcreateserial -days 30 -extfile server.ext -out server.crt
