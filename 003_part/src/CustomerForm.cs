@@ -125,7 +125,7 @@ internal sealed class CustomerForm : Form
         view.CoreWebView2.Navigate("https://broadcast.example/live-overlay.html#" + key);
         view.Visible = true;
         ClientSize = new Size(356, 188 + OverlayHeight);
-        Redraw();
+        Invalidate();
     }
 
     private void Redraw()

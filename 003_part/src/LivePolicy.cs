@@ -18,7 +18,8 @@ internal static class LivePolicy
 
     internal static bool ControllerSource(string url)
     {
-        return Site(url) && (new Uri(url).AbsolutePath == "/live" || new Uri(url).AbsolutePath == "/live.html");
+        string path = Site(url) ? new Uri(url).AbsolutePath : null;
+        return path == "/live" || path == "/live.html";
     }
 
     internal static bool OverlaySource(string url)

@@ -11,8 +11,6 @@ namespace Microsoft.Web.WebView2.Core
 {
     public class CoreWebView2EnvironmentOptions { }
 
-    public class CoreWebView2ControllerOptions { }
-
     public class CoreWebView2Environment
     {
         public static Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder = null, string userDataFolder = null, CoreWebView2EnvironmentOptions options = null)
