@@ -1,4 +1,9 @@
+using System;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.WinForms;
@@ -82,5 +87,64 @@ public class ControllerTests
         Ui.Play("window", "https://ticketdesk.example/live-tickets", Controller.Live);
         Assert.Equal(1, Ui.Run(() => Application.OpenForms.Cast<Form>().Count(form => form.Text == "새봄마켓 · 대기표")));
         Assert.Contains("view https://ticketdesk.example/live-tickets.html", Ui.Views());
+    }
+
+    [Fact]
+    public void SecondChannelClearsTheCustomerPanel()
+    {
+        Controller.Say("zalviria-turn:{\"id\":\"ord-18\",\"nickname\":\"바다\"}");
+        Func<byte[]> panel = () =>
+        {
+            using (var png = new MemoryStream()) { Ui.Field<Bitmap>(Controller.Customer, "image").Save(png, ImageFormat.Png); return png.ToArray(); }
+        };
+        byte[] empty = Ui.Run(panel);
+        MethodInfo chat = typeof(ControllerForm).GetMethod("OnChat", BindingFlags.Instance | BindingFlags.NonPublic);
+        chat.Invoke(Controller.Form, new object[] { "m1", "바다", "UCsea", DateTimeOffset.UtcNow, "파란 인형 주세요" });
+        Assert.True(Ui.Until(() => !panel().SequenceEqual(empty)));
+        chat.Invoke(Controller.Form, new object[] { "m2", "바다", "UCfake", DateTimeOffset.UtcNow, "가짜 바다예요" });
+        Assert.True(Ui.Until(() => panel().SequenceEqual(empty)));
+    }
+
+    [Fact]
+    public void CustomerWindowHidesAndTheOverlayBringsItBack()
+    {
+        Controller.Say("");
+        var show = Ui.Field<Button>(Controller.Form, "show");
+        Ui.Run(() => show.PerformClick());
+        Assert.False(Ui.Run(() => Controller.Customer.Visible));
+        Assert.Equal("고객용 창 보기", Ui.Run(() => show.Text));
+        Ui.Play("window", "https://broadcast.example/live-overlay.html", Controller.Live);
+        Assert.True(Ui.Run(() => Controller.Customer.Visible));
+        Assert.Equal("고객용 창 숨기기", Ui.Run(() => show.Text));
+    }
+
+    [Fact]
+    public void SiteRootGoesBackToTheLivePage()
+    {
+        Controller.Say("");
+        Ui.Play("navigate", "https://broadcast.example/", Controller.Live);
+        Assert.Contains("view " + Controller.Live, Ui.Views());
+    }
+
+    [Fact]
+    public void VolumeSliderSavesTheChimeVolume()
+    {
+        string setting = LivePolicy.Data("sound-volume.txt");
+        string saved = File.Exists(setting) ? File.ReadAllText(setting) : null;
+        int level = OrderSound.Volume == 37 ? 38 : 37;
+        Ui.Run(() => Controller.Form.BeginInvoke(new Action(StartTests.Button(Controller.Form, "띵동 볼륨").PerformClick)));
+        Form dialog = null;
+        Assert.True(Ui.Until(() => (dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.Text == "띵동 볼륨")) != null));
+        try
+        {
+            Ui.Run(() => StartTests.Controls(dialog).OfType<TrackBar>().Single().Value = level);
+            Assert.Equal("띵동 볼륨 " + level + "%", Ui.Run(() => StartTests.Controls(dialog).OfType<Label>().Single().Text));
+            Assert.Equal(level.ToString(), File.ReadAllText(setting));
+        }
+        finally
+        {
+            Ui.Run(() => dialog.Close());
+            if (saved == null) File.Delete(setting); else File.WriteAllText(setting, saved);
+        }
     }
 }

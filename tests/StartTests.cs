@@ -57,7 +57,7 @@ public class StartTests
         finally { Ui.Run(() => form.Close()); }
     }
 
-    private static Button Button(Control root, string text)
+    internal static Button Button(Control root, string text)
     {
         return Controls(root).OfType<Button>().Single(button => button.Text == text);
     }

@@ -11,9 +11,20 @@ using Xunit;
 /// <summary>
 /// YouTubeChat as the program uses it, against the YouTube stand-in (stubs/youtube/start.sh).
 /// </summary>
-public class YouTubeTests
+public class YouTubeTests : IDisposable
 {
     private static readonly string Key = Environment.GetEnvironmentVariable("YOUTUBE_STANDIN_KEY") ?? "AIzaStandIn-0000000000000000000000000000";
+    private static readonly string KeyFile = LivePolicy.Data("youtube-key.bin");
+    private readonly byte[] saved = File.Exists(KeyFile) ? File.ReadAllBytes(KeyFile) : null;
+
+    /// <summary>
+    /// Puts the key file back, so that the controller that the other tests keep open does not
+    /// stream chat, whose gRPC threads would keep the run from ending.
+    /// </summary>
+    public void Dispose()
+    {
+        if (saved == null) File.Delete(KeyFile); else File.WriteAllBytes(KeyFile, saved);
+    }
 
     private static string Post(string path, string json)
     {

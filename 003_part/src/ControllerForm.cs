@@ -196,7 +196,7 @@ internal sealed class ControllerForm : Form
             if (!shutdown)
             {
                 customer.ReceiveChat(id, nickname, authorId, published, text);
-                // The admin panel repaints only when Add reports the message as new. This keeps
+                // The admin panel repaints only when Add reports that the lines changed. This keeps
                 // repeated chat ids from causing redraws.
                 if (adminChat.Chat.Add(id, nickname, authorId, published, text)) adminChat.Invalidate();
             }

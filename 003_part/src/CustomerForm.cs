@@ -88,7 +88,7 @@ internal sealed class CustomerForm : Form
     }
 
     /// <summary>
-    /// The panel is redrawn only when the chat takes the line.
+    /// The panel is redrawn only when the chat's lines changed.
     /// </summary>
     internal void ReceiveChat(string id, string nickname, string authorId, DateTimeOffset published, string text)
     {

@@ -42,8 +42,8 @@ internal sealed class TurnChat
     }
 
     /// <summary>
-    /// A second channel posting under the author's name clears the lines, and that author is
-    /// refused until the next Start.
+    /// Reports true whenever the lines changed. A second channel posting under the author's name
+    /// clears the lines, and that author is refused until the next Start.
     /// </summary>
     internal bool Add(string id, string author, string channel, DateTimeOffset published, string text)
     {
@@ -54,8 +54,9 @@ internal sealed class TurnChat
             else if (this.channel != channel)
             {
                 refused = true;
+                bool changed = Lines.Count > 0;
                 Lines.Clear();
-                return false;
+                return changed;
             }
         }
         seen.Add(id);
