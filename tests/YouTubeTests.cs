@@ -86,11 +86,11 @@ public class YouTubeTests : IDisposable
         string[] lines = File.ReadAllLines(report);
         Assert.Equal("YouTube API OK; channel=Example Streamer", lines[0]);
         Assert.StartsWith("gRPC runtime/TLS response: NotFound (", lines[1]);
-        File.Delete(LivePolicy.Data("youtube-key.bin"));
+        File.Delete(KeyFile);
         StartTests.Main("--check-youtube");
         Assert.Equal(new[] { "key missing", "key missing" }, File.ReadAllLines(report));
         Assert.Throws<ArgumentException>(() => YouTubeChat.SaveKey("AIza-too-short"));
-        Assert.False(File.Exists(LivePolicy.Data("youtube-key.bin")));
+        Assert.False(File.Exists(KeyFile));
         YouTubeChat.SaveKey("AIza" + new string('x', 36));
         StartTests.Main("--check-youtube");
         Assert.Equal("YouTube API check failed: YouTube 400", File.ReadAllLines(report)[0]);
