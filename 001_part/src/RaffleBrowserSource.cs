@@ -15,6 +15,10 @@ using System.Web.Script.Serialization;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 
+// The older browser source (HttpListener on port 18794) keeps a namespace of its own, so that it
+// and the RaffleBrowserSource in LiveBroadcast.cs compile side by side.
+namespace Legacy
+{
 public sealed class RaffleBrowserSource : IDisposable
 {
   readonly System.Net.HttpListener listener = new System.Net.HttpListener();
@@ -165,4 +169,5 @@ public sealed class RaffleBrowserSource : IDisposable
     }
   }
   public void Dispose() { listener.Close(); }
+}
 }

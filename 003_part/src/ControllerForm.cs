@@ -217,7 +217,9 @@ internal sealed class ControllerForm : Form
     private async Task Init()
     {
         // Chat polling starts before WebView2 is ready and is not awaited. Chat can therefore
-        // arrive before the page loads, and a failure inside Run does not reach the Shown catch.
+        // arrive before the page loads, and a failure inside Run does not reach the Shown catch. A
+        // client that the connect dialog started meanwhile is disposed first, as the dialog does.
+        if (youtube != null) youtube.Dispose();
         youtube = new YouTubeChat(OnChat, ChatStatus);
         Task youtubeStarting = youtube.Run();
         var environment = await CoreWebView2Environment.CreateAsync(null, LivePolicy.Data("Admin"));
