@@ -16,7 +16,7 @@ using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 
 // The older browser source (HttpListener on port 18794) keeps a namespace of its own, so that it
-// and the RaffleBrowserSource in LiveBroadcast.cs compile side by side.
+// and the RaffleBrowserSource in RaffleBridge.cs compile side by side.
 namespace Legacy
 {
 public sealed class RaffleBrowserSource : IDisposable
