@@ -66,7 +66,7 @@ public class RaffleTests
         string source = Source();
         Assert.Equal(HttpStatusCode.NotFound, Get("http://127.0.0.1:18797/" + new string('0', 32) + "/index.html").StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, Get(source + "..%2Fsecret.html").StatusCode);
-        Assert.Equal((HttpStatusCode)400, Get(source + "event?client=XYZ").StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, Get(source + "event?client=XYZ").StatusCode);
         Controller.Say("zalviria-raffle:{\"number\":9,\"rank\":2,\"created\":true,\"slot777\":true,\"draw_id\":\"d2\"}");
         Assert.Equal(HttpStatusCode.Conflict, Get(source + "ack?client=" + Client + "&draw=other").StatusCode);
         using (var http = new HttpClient())
