@@ -63,12 +63,12 @@ static class Program {
     /// </summary>
     private static int SelfTest() {
         if (!PracticeTests.Run()) return 13;
-        TurnChat cap = new TurnChat(4, false);
+        TurnChat restarted = new TurnChat(4, false);
         DateTimeOffset now = DateTimeOffset.UtcNow;
         // The second Start on the same turn id must replace the author; otherwise the Add for
         // "right" below would be rejected.
-        cap.Start("same", "wrong", now); cap.Start("same", "right", now);
-        if (!cap.Add("fix", "right", now, "ok")) return 14;
+        restarted.Start("same", "wrong", now); restarted.Start("same", "right", now);
+        if (!restarted.Add("fix", "right", now, "ok")) return 14;
         TurnChat interleaved = new TurnChat(10, true);
         DateTimeOffset ibase = DateTimeOffset.UtcNow;
         interleaved.Start("A", "first", ibase);
